@@ -5,7 +5,7 @@ using System.Linq;
 using RoR2;
 using UnityEngine;
 namespace Eclipse.AdvancedSkins {
-/// <summary>The Croco state table: animator layer "Layer.State" names to bank clips. "Body.Run" picks walk, run, sprint, backpedal
+/// <summary>The Croco state table: animator layer states ("Layer.State" or "State") to bank clips. "Body.Run" picks walk, run, sprint, backpedal
 /// and strafes from forwardSpeed, rightSpeed (1 = full move speed) and isSprinting; aim layers follow aimPitchCycle and aimYawCycle.</summary>
 public static class CrocoStateMotionSource {
   internal const string Locomotion="*";
@@ -43,7 +43,7 @@ public sealed class CrocoModelMotionSource : ISkinMotionSource {
     for(int t=0;t<table.Length;t++){
       int li=animator.GetLayerIndex(table[t].Layer);if(li<0)continue;var info=animator.GetCurrentAnimatorStateInfo(li);
       foreach(var (state,clip) in table[t].States){
-        if(!info.IsName(table[t].Layer+"."+state))continue;
+        if(!info.IsName(table[t].Layer+"."+state)&&!info.IsName(state))continue;
         if(clip==CrocoStateMotionSource.Locomotion||bank.Has(clip))Add(layers,candidates,table[t].Layer,t,table[t].Blend,li,animator.IsInTransition(li),clip==CrocoStateMotionSource.Locomotion?Move(info.normalizedTime):new[]{At(clip,info.normalizedTime,1)});
         break;
       }

@@ -90,8 +90,8 @@ namespace UnityEngine
         {
             if (destroyed) return;
             foreach (var c in transform.children.ToArray()) c.gameObject.DestroyNow();
-            foreach (var c in components.ToArray()) c.DestroyNow();
-            base.DestroyNow(); transform.SetParent(null, false); Engine.world.Remove(this);
+            foreach (var c in components.Skip(1).ToArray()) c.DestroyNow();
+            transform.SetParent(null, false); transform.destroyed = true; base.DestroyNow(); Engine.world.Remove(this);
         }
     }
 
