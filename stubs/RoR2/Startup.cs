@@ -22,7 +22,8 @@ namespace RoR2
         /// IEnumerator initializers are stepped once a frame as coroutines.</summary>
         public static void Execute()
         {
-            var pending = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
+            var game = typeof(SystemInitializerAttribute).Assembly;
+            var pending = AppDomain.CurrentDomain.GetAssemblies().Where(a => a == game || a.GetReferencedAssemblies().Any(n => n.Name == game.GetName().Name)).SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Where(m => m.IsDefined(typeof(SystemInitializerAttribute))).ToList();
             var running = new List<(MethodInfo method, Coroutine routine)>();
