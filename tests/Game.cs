@@ -22,7 +22,7 @@ static class Started
     static string FindRoot()
     {
         var d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(d.FullName, "Program.sln"))) d = d.Parent;
+        while (!File.Exists(Path.Combine(d.FullName, "Program.slnx"))) d = d.Parent;
         return d.FullName;
     }
 
