@@ -7,8 +7,9 @@ namespace UnityEngine
 {
     public struct AnimatorStateInfo
     {
-        internal string state; internal float time, length;
-        public bool IsName(string name) => state == name;
+        internal string state, layer; internal float time, length;
+        /// <summary>Matches the state's name or its full path "Layer.State".</summary>
+        public bool IsName(string name) => state == name || layer + "." + state == name;
         public float normalizedTime => length > 0 ? time / length : 0;
     }
 
@@ -49,7 +50,7 @@ namespace UnityEngine
             for (int i = 0; i < layerNames.Count; i++) { times[i] += dt * speed; transitions[i] = Math.Max(0, transitions[i] - dt); }
         }
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) =>
-            new AnimatorStateInfo { state = current[layer], time = times[layer], length = layerStates[layer].TryGetValue(current[layer], out var l) ? l : 1 };
+            new AnimatorStateInfo { state = current[layer], layer = layerNames[layer], time = times[layer], length = layerStates[layer].TryGetValue(current[layer], out var l) ? l : 1 };
         public bool IsInTransition(int layer) => transitions[layer] > 0;
         public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0;
         public void SetFloat(string name, float value) => floats[name] = value;

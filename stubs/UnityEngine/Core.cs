@@ -317,6 +317,8 @@ namespace UnityEngine
             foreach (var b in list) if (b.isActiveAndEnabled) Send(b, "FixedUpdate");
             BeforeUpdate?.Invoke();
             foreach (var b in list) if (b.isActiveAndEnabled) Send(b, "Update");
+            // Animators (not MonoBehaviours) advance after Update, before LateUpdate, as the engine orders them.
+            foreach (var a in world.Where(g => g.Live).SelectMany(g => g.GetComponents<Animator>()).ToList()) if (a.isActiveAndEnabled) Send(a, "Update");
             foreach (var c in coroutines.ToList()) { c.Step(); if (c.done) coroutines.Remove(c); }
             foreach (var b in list) if (b.isActiveAndEnabled) Send(b, "LateUpdate");
             Flush();
