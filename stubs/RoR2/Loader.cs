@@ -85,8 +85,8 @@ namespace RoR2
         {
             var p = new GameObject(name); Engine.MakePrefab(p);
             var ghost = new GameObject(name + "Ghost"); Engine.MakePrefab(ghost);
-            ghost.AddComponent<ProjectileGhostController>(); Part(ghost.transform, mesh + "Ghost", false);
-            if (tether) Part(ghost.transform, "TetherGhost", true);
+            // The fists' ghosts carry their look; the pylon shows its mesh on the projectile itself.
+            ghost.AddComponent<ProjectileGhostController>(); if (tether) { Part(ghost.transform, mesh + "Ghost", false); Part(ghost.transform, "TetherGhost", true); }
             Part(p.transform, mesh, false); if (tether) Part(p.transform, "Tether", true);
             p.AddComponent<ProjectileController>().ghostPrefab = ghost;
             ProjectileCatalog.projectilePrefabs.Add(p); Addressables.Catalog["RoR2/Base/Loader/" + name + ".prefab"] = p;
