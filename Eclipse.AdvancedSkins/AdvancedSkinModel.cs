@@ -53,7 +53,6 @@ public sealed class AdvancedSkinModel : MonoBehaviour {
   Dictionary<MotionClip,float> cueTimes=new Dictionary<MotionClip,float>(),nextCueTimes=new Dictionary<MotionClip,float>();
   public bool HasNativeSnapshot=>nativeRenderer&&nativeAnimator&&nativeMesh&&nativeBones!=null&&nativeBones.Length>0&&nativeMaterials!=null&&nativeMaterials.Length>0;
   internal Transform[] NativeBones=>nativeBones; internal Transform NativeRootBone=>nativeRootBone; internal Transform SkeletonRoot=>root;
-  internal AdvancedSkinDefinition Active=>active;
   /// <summary>Keeps the native renderer, animator, bones, root bone, bounds and fallback mesh and materials; the renderer must be under this model.</summary>
   public void CaptureNativeTemplate(SkinnedMeshRenderer renderer,Animator animator,Mesh fallbackMesh,Material[] fallbackMaterials){
     if(!renderer||!renderer.transform.IsChildOf(transform))throw new ArgumentException("Native renderer must be under the model");

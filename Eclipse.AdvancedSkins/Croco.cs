@@ -62,7 +62,7 @@ public sealed class CrocoLeapCosmetics : ISkinEffectDriver {
     this.renderer=renderer?renderer:throw new ArgumentNullException(nameof(renderer));
     model=renderer.GetComponentInParent<AdvancedSkinModel>();if(!model||!model.HasNativeSnapshot)throw new InvalidOperationException("Leap cosmetics need a captured advanced skin model");
   }
-  internal bool Leaping{get{
+  bool Leaping{get{
     if(machines==null){var cm=renderer.GetComponentInParent<CharacterModel>();var body=cm?cm.body:null;if(!body)return false;machines=body.GetComponents<EntityStateMachine>();}
     foreach(var m in machines){var s=m?m.state:null;for(var t=s?.GetType();t!=null;t=t.BaseType)if(t.Name.EndsWith("Leap",StringComparison.Ordinal))return true;}
     return false;}}

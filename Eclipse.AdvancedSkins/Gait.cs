@@ -38,12 +38,12 @@ public sealed class GaitCalibration {
 /// eased by Acceleration; it restarts at RestartPhase after standing. Crossed cues are queued; the presentation offset re-anchors
 /// when the reference foot reaches its lowest point in the clip (its contact).</summary>
 public sealed class CrocoModelGaitTiming : ISkinMotionTiming, ISkinPresentationOffset, IDisposable {
-  readonly SkinnedMeshRenderer renderer; readonly MotionBank bank; readonly GaitCalibration gait;
+  readonly SkinnedMeshRenderer renderer; readonly GaitCalibration gait;
   readonly Dictionary<string,float> contact=new Dictionary<string,float>(); readonly List<string> pending=new List<string>();
   double phase,rate; bool moving,disposed,hasLast; Vector3 last; V3 offset; CharacterMotor motor; bool motorSearched;
   public bool Restarted{get;private set;}
   public CrocoModelGaitTiming(SkinnedMeshRenderer renderer,MotionBank bank,GaitCalibration gait){
-    this.renderer=renderer?renderer:throw new ArgumentNullException(nameof(renderer));this.bank=bank??throw new ArgumentNullException(nameof(bank));
+    this.renderer=renderer?renderer:throw new ArgumentNullException(nameof(renderer));if(bank==null)throw new ArgumentNullException(nameof(bank));
     this.gait=gait??throw new ArgumentNullException(nameof(gait));gait.Validate(bank);
     var rest=bank.RestPose();var pose=new Pose[rest.Length];
     foreach(var id in gait.TravelPerCycle.Keys){

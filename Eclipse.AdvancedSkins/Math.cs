@@ -7,10 +7,7 @@ public struct V3 {
   public V3(float x,float y,float z){X=x;Y=y;Z=z;}
   public static V3 operator+(V3 a,V3 b)=>new V3(a.X+b.X,a.Y+b.Y,a.Z+b.Z);
   public static V3 operator-(V3 a,V3 b)=>new V3(a.X-b.X,a.Y-b.Y,a.Z-b.Z);
-  public static V3 operator-(V3 a)=>new V3(-a.X,-a.Y,-a.Z);
   public static V3 operator*(V3 a,float s)=>new V3(a.X*s,a.Y*s,a.Z*s);
-  public static V3 operator*(float s,V3 a)=>a*s;
-  public override string ToString()=>"("+X+", "+Y+", "+Z+")";
   internal Vector3 Unity=>new Vector3(X,Y,Z);
   internal static V3 From(Vector3 v)=>new V3(v.x,v.y,v.z);
 }
@@ -23,7 +20,6 @@ public struct Q4 {
   /// <summary>Conjugate over squared length, so it also inverts an unnormalized rotation.</summary>
   public Q4 Inverse{get{float n=X*X+Y*Y+Z*Z+W*W;return n<1e-12f?Identity:new Q4(-X/n,-Y/n,-Z/n,W/n);}}
   public Q4 Normalized(){float n=(float)Math.Sqrt(X*X+Y*Y+Z*Z+W*W);return n<1e-12f?Identity:new Q4(X/n,Y/n,Z/n,W/n);}
-  public override string ToString()=>"("+X+", "+Y+", "+Z+", "+W+")";
   internal Quaternion Unity=>new Quaternion(X,Y,Z,W);
 }
 public struct Pose {

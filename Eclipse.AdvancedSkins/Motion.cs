@@ -6,15 +6,15 @@ using UnityEngine;
 namespace Eclipse.AdvancedSkins {
 public sealed class MotionBone {
   public readonly string Name; public readonly int Parent; public readonly Pose Rest;
-  public MotionBone(string name,int parent,Pose rest){Name=name;Parent=parent;Rest=rest;}
+  internal MotionBone(string name,int parent,Pose rest){Name=name;Parent=parent;Rest=rest;}
 }
-public struct MotionCue { public readonly float Time; public readonly string Name; public MotionCue(float time,string name){Time=time;Name=name;} }
-public struct MotionKey { public readonly float Time; public readonly Pose Pose; public MotionKey(float time,Pose pose){Time=time;Pose=pose;} }
-public sealed class MotionTrack { public readonly int Bone; public readonly MotionKey[] Keys; public MotionTrack(int bone,MotionKey[] keys){Bone=bone;Keys=keys;} }
+public struct MotionCue { public readonly float Time; public readonly string Name; internal MotionCue(float time,string name){Time=time;Name=name;} }
+public struct MotionKey { public readonly float Time; public readonly Pose Pose; internal MotionKey(float time,Pose pose){Time=time;Pose=pose;} }
+public sealed class MotionTrack { public readonly int Bone; public readonly MotionKey[] Keys; internal MotionTrack(int bone,MotionKey[] keys){Bone=bone;Keys=keys;} }
 /// <summary>Length and key and cue times are in seconds; sampling takes a time normalized to the length.</summary>
 public sealed class MotionClip {
   public readonly string Id; public readonly float Length; public readonly bool Loop; public readonly MotionTrack[] Tracks; public readonly MotionCue[] Cues;
-  public MotionClip(string id,float length,bool loop,MotionTrack[] tracks,MotionCue[] cues){Id=id;Length=length;Loop=loop;Tracks=tracks;Cues=cues;}
+  internal MotionClip(string id,float length,bool loop,MotionTrack[] tracks,MotionCue[] cues){Id=id;Length=length;Loop=loop;Tracks=tracks;Cues=cues;}
   /// <summary>Looping clips wrap the normalized time and interpolate from the last key back to the first; others clamp.</summary>
   internal Pose Sample(MotionTrack track,float normalized){
     var k=track.Keys;float t=normalized;
@@ -29,9 +29,9 @@ public sealed class MotionClip {
   internal void Apply(Pose[] pose,float normalized){foreach(var tr in Tracks)pose[tr.Bone]=Sample(tr,normalized);}
 }
 public sealed partial class MotionBank {
-  public readonly string SkinId; public readonly MotionBone[] Bones; public readonly MotionClip[] Clips;
+  public readonly string SkinId; public readonly MotionBone[] Bones;
   readonly Dictionary<string,MotionClip> byId;
-  MotionBank(string skinId,MotionBone[] bones,MotionClip[] clips){SkinId=skinId;Bones=bones;Clips=clips;byId=clips.ToDictionary(c=>c.Id);}
+  MotionBank(string skinId,MotionBone[] bones,MotionClip[] clips){SkinId=skinId;Bones=bones;byId=clips.ToDictionary(c=>c.Id);}
   public MotionClip Find(string id){if(id!=null&&byId.TryGetValue(id,out var c))return c;throw new KeyNotFoundException("Motion clip missing: "+id);}
   internal bool Has(string id)=>id!=null&&byId.ContainsKey(id);
   internal Pose[] RestPose()=>Bones.Select(b=>b.Rest).ToArray();
