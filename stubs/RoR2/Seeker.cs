@@ -1,11 +1,10 @@
-// Stand-in for the game (Risk of Rain 2): the Seeker's stock content (body, mdlSeeker, controller, meditate lotus,
-// unseen hand indicator, palm blast charge, Sojourn vehicle, cyclone and spirit punch projectiles, their effects), its
-// states (EntityStates.Seeker), effects and content packs (RoR2.ContentManagement), vehicle seats, the overlap-attack
-// and impact-explosion projectile parts, and the MMHOOK-style On.* hooks around the methods the Seeker part hooks.
+// Stand-in for the game (Risk of Rain 2): the Seeker's stock content, states (EntityStates.Seeker) and controller,
+// effects, content packs, vehicle seats, two projectile parts, and the MMHOOK-style On.* hooks the Seeker part uses.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using EntityStates.Seeker;
 using RoR2.ContentManagement;
 using RoR2.Projectile;
 using UnityEngine;
@@ -17,9 +16,8 @@ namespace RoR2
     {
         public const string SojournKey = "RoR2/DLC2/Seeker/SojournVehicle.prefab", CycloneKey = "RoR2/DLC2/Seeker/SeekerCyclone.prefab", PunchKey = "RoR2/DLC2/Seeker/SeekerSpiritPunch.prefab";
 
-        /// <summary>Seeker: mdlSeeker (meshSeekerBody on 6 bones, cloth, glass; Head/HandL/HandR), an inline default skin,
-        /// Body/Weapon machines, the SeekerController with its gate effects, the state prefabs, the Sojourn vehicle, the
-        /// cyclone (overlap attack, VFX root) and spirit punch (impact explosion) projectiles; every effect is stock content.</summary>
+        /// <summary>Seeker: mdlSeeker (meshSeekerBody on 6 bones, cloth, glass), inline default skin, Body/Weapon machines,
+        /// SeekerController, the states' prefabs (lotus of 20 bones), Sojourn vehicle, cyclone and spirit punch projectiles.</summary>
         static partial void AddSeeker()
         {
             GameObject Prefab(string name, Transform parent = null) { var g = new GameObject(name); if (parent) g.transform.SetParent(parent, false); else Engine.MakePrefab(g); return g; }
@@ -28,15 +26,12 @@ namespace RoR2
             GameObject Projectile(string name)
             {
                 var ghost = Prefab(name + "Ghost"); ghost.AddComponent<ProjectileGhostController>(); Shown(ghost.transform, name + "GhostMesh");
-                var p = Prefab(name); p.AddComponent<ProjectileController>().ghostPrefab = ghost;
-                ProjectileCatalog.projectilePrefabs.Add(p); Addressables.Catalog["RoR2/DLC2/Seeker/" + name + ".prefab"] = p; return p;
+                var p = Prefab(name); p.AddComponent<ProjectileController>().ghostPrefab = ghost; ProjectileCatalog.projectilePrefabs.Add(p);
+                Addressables.Catalog["RoR2/DLC2/Seeker/" + name + ".prefab"] = p; return p;
             }
             var body = Body("SeekerBody", "mdlSeeker", out var model);
-            foreach (var m in new[] { "Body", "Weapon" })
-            {
-                var esm = body.AddComponent<EntityStateMachine>(); esm.customName = m;
-                esm.initialStateType = esm.mainStateType = m == "Body" ? typeof(EntityStates.GenericCharacterMain) : typeof(EntityStates.Idle);
-            }
+            foreach (var (m, t) in new[] { ("Body", typeof(EntityStates.GenericCharacterMain)), ("Weapon", typeof(EntityStates.Idle)) })
+            { var esm = body.AddComponent<EntityStateMachine>(); esm.customName = m; esm.initialStateType = esm.mainStateType = t; }
             var b = Bones(model.transform, new[] { "ROOT", "base", "chest", "head", "hand.l", "hand.r" }, new[] { -1, 0, 1, 2, 2, 2 },
                 new[] { Vector3.zero, new Vector3(0, 1, 0), new Vector3(0, .4f, 0), new Vector3(0, .3f, 0), new Vector3(-.4f, .1f, .2f), new Vector3(.4f, .1f, .2f) });
             Skinned(model.transform, "meshSeekerBody", b, b[1]);
@@ -50,7 +45,6 @@ namespace RoR2
             c.healingExplosionPrefab = Effect("SeekerGateHealingExplosion");
             c.palmBlastSuccessEffectPrefab = Effect("SeekerPalmBlastGate"); c.palmBlastChakra7SuccessEffectPrefab = Effect("SeekerPalmBlastGate7");
 
-            // The lotus: a root, a centre, and nine petals each from a base to a tip (20 bones).
             var lotus = Prefab("SeekerLotus");
             var names = new List<string> { "Lotus.Root", "Lotus.Center" }; var parents = new List<int> { -1, 0 }; var offsets = new List<Vector3> { Vector3.zero, new Vector3(0, .05f, 0) };
             for (int i = 1; i <= 9; i++)
@@ -61,14 +55,14 @@ namespace RoR2
             }
             var petals = Bones(lotus.transform, names.ToArray(), parents.ToArray(), offsets.ToArray());
             Skinned(lotus.transform, "meshSeekerLotus", petals, petals[0]);
-            EntityStates.Seeker.Meditate.lotusPrefab = lotus;
-            EntityStates.Seeker.Meditate.successEffectPrefab = Effect("SeekerMeditateSuccess");
-            EntityStates.Seeker.Meditate.chakra7SuccessEffectPrefab = Effect("SeekerMeditateChakra7Success");
+            Meditate.lotusPrefab = lotus;
+            Meditate.successEffectPrefab = Effect("SeekerMeditateSuccess");
+            Meditate.chakra7SuccessEffectPrefab = Effect("SeekerMeditateChakra7Success");
 
             var indicator = Prefab("SeekerUnseenHandIndicator"); indicator.AddComponent<UnseenHandIndicator>(); Shown(indicator.transform, "IndicatorRing");
-            EntityStates.Seeker.UnseenHand.areaIndicatorPrefab = indicator; EntityStates.Seeker.UnseenHand.muzzleFlashEffect = Effect("SeekerUnseenHandStrike");
+            UnseenHand.areaIndicatorPrefab = indicator; UnseenHand.muzzleFlashEffect = Effect("SeekerUnseenHandStrike");
             var charge = Prefab("SeekerPalmBlastCharge"); Shown(charge.transform, "ChargeOrb");
-            EntityStates.Seeker.BaseChargePalmBlast.chargeVfxPrefab = charge; EntityStates.Seeker.BaseChargePalmBlast.muzzleflashEffectPrefab = Effect("SeekerPalmBlastMuzzleflash");
+            BaseChargePalmBlast.chargeVfxPrefab = charge; BaseChargePalmBlast.muzzleflashEffectPrefab = Effect("SeekerPalmBlastMuzzleflash");
 
             var vehicle = Prefab("SojournVehicle"); vehicle.AddComponent<VehicleSeat>(); var sojourn = vehicle.AddComponent<SojournVehicle>();
             var effects = sojourn.effectsToFlatten = Prefab("Effects", vehicle.transform);
@@ -102,10 +96,10 @@ namespace RoR2
     /// <summary>The Seeker's chakra HUD colours and gate effects. Gate unlocks run through the hook chain.</summary>
     public sealed partial class SeekerController : MonoBehaviour
     {
-        public Color32 chakraDefaultColor = new Color32(70, 160, 220, 255), chakraGrantedColor = new Color32(90, 230, 255, 255), chakraFinishedColor = new Color32(230, 250, 255, 255),
-            chakraAfterReviveColor = new Color32(150, 120, 230, 255), chakraAfterReviveCompleteColor = new Color32(220, 200, 255, 255),
-            chakraSplashDefaultColor = new Color32(70, 160, 220, 170), chakraSplashGrantedColor = new Color32(90, 230, 255, 230),
-            chakraSplashBurnedColor = new Color32(40, 40, 60, 170), chakraBurnedColor = new Color32(40, 40, 60, 255);
+        static Color32 C(byte r, byte g, byte b, byte a = 255) => new Color32(r, g, b, a);
+        public Color32 chakraDefaultColor = C(70, 160, 220), chakraGrantedColor = C(90, 230, 255), chakraFinishedColor = C(230, 250, 255),
+            chakraAfterReviveColor = C(150, 120, 230), chakraAfterReviveCompleteColor = C(220, 200, 255), chakraSplashDefaultColor = C(70, 160, 220, 170),
+            chakraSplashGrantedColor = C(90, 230, 255, 230), chakraSplashBurnedColor = C(40, 40, 60, 170), chakraBurnedColor = C(40, 40, 60);
         public GameObject healingExplosionPrefab, palmBlastSuccessEffectPrefab, palmBlastChakra7SuccessEffectPrefab;
         public void UnlockGateEffects(byte value) => global::On.RoR2.SeekerController.RunGate(this, value, (s, v) =>
             EffectManager.SpawnEffect(s.healingExplosionPrefab, new EffectData { origin = s.transform.position, scale = 2 + v }, true));
@@ -119,24 +113,16 @@ namespace RoR2
     public sealed partial class VehicleSeat : MonoBehaviour
     {
         public static event Action<VehicleSeat, GameObject> onPassengerEnterGlobal, onPassengerExitGlobal;
-        static readonly List<VehicleSeat> seats = new List<VehicleSeat>();
+        static readonly List<VehicleSeat> seats = new();
         public GameObject currentPassengerObject { get; private set; }
         public CharacterBody currentPassengerBody { get; private set; }
         void OnEnable() => seats.Add(this);
         void OnDisable() { EjectPassenger(); seats.Remove(this); }
         void FixedUpdate() { if (currentPassengerObject) currentPassengerObject.transform.position = transform.position; }
         public void AssignPassenger(GameObject passenger)
-        {
-            EjectPassenger(); if (!passenger) return;
-            currentPassengerObject = passenger; currentPassengerBody = passenger.GetComponent<CharacterBody>();
-            onPassengerEnterGlobal?.Invoke(this, passenger);
-        }
+        { EjectPassenger(); if (!passenger) return; currentPassengerObject = passenger; currentPassengerBody = passenger.GetComponent<CharacterBody>(); onPassengerEnterGlobal?.Invoke(this, passenger); }
         public void EjectPassenger()
-        {
-            var passenger = currentPassengerObject; if (!passenger) return;
-            currentPassengerObject = null; currentPassengerBody = null;
-            onPassengerExitGlobal?.Invoke(this, passenger);
-        }
+        { var passenger = currentPassengerObject; if (!passenger) return; currentPassengerObject = null; currentPassengerBody = null; onPassengerExitGlobal?.Invoke(this, passenger); }
         /// <summary>The seat carrying passenger, looking at hint first.</summary>
         public static VehicleSeat FindVehicleSeatWithPassenger(GameObject passenger, VehicleSeat hint) =>
             !passenger ? null : hint && hint.currentPassengerObject == passenger ? hint : seats.FirstOrDefault(s => s && s.currentPassengerObject == passenger);
@@ -148,22 +134,11 @@ namespace RoR2
     public sealed partial class SeekerCycloneController : MonoBehaviour { public GameObject projectileVfxRootObject; }
 
     public sealed partial class EffectData
-    {
-        public Vector3 origin;
-        public Quaternion rotation = Quaternion.identity;
-        public float scale = 1;
-        public uint genericUInt;
-        internal EffectData Clone() => (EffectData)MemberwiseClone();
-    }
+    { public Vector3 origin; public Quaternion rotation = Quaternion.identity; public float scale = 1; public uint genericUInt; internal EffectData Clone() => (EffectData)MemberwiseClone(); }
 
     public sealed partial class EffectComponent : MonoBehaviour { public bool applyScale; public EffectData effectData; }
     public sealed partial class VFXAttributes : MonoBehaviour { }
-    public sealed partial class EffectDef
-    {
-        public readonly GameObject prefab;
-        public bool shouldPool = true;
-        public EffectDef(GameObject prefab) { this.prefab = prefab; }
-    }
+    public sealed partial class EffectDef { public readonly GameObject prefab; public bool shouldPool = true; public EffectDef(GameObject prefab) { this.prefab = prefab; } }
 
     /// <summary>Spawns effects: an effect is spawned only when a loaded content pack holds its prefab. Both methods run
     /// through the hook chain.</summary>
@@ -204,21 +179,13 @@ namespace RoR2.ContentManagement
     public sealed class GetContentPackAsyncArgs : ContentLoadArgs { public readonly ContentPack output = new ContentPack(); }
     public sealed class FinalizeAsyncArgs : ContentLoadArgs { }
 
-    public sealed class NamedAssetCollection<T> : IEnumerable<T>
-    {
-        readonly List<T> items = new List<T>();
-        public int Length => items.Count;
-        public void Add(T[] assets) => items.AddRange(assets);
-        internal void Set(IEnumerable<T> assets) { var copy = assets.ToList(); items.Clear(); items.AddRange(copy); }
-        public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public sealed class NamedAssetCollection<T> : List<T> { public int Length => Count; public void Add(T[] assets) => AddRange(assets); }
 
     public sealed partial class ContentPack
     {
         public string identifier { get; internal set; }
-        public readonly NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
-        public static void Copy(ContentPack src, ContentPack dest) { dest.identifier = src.identifier; dest.effectDefs.Set(src.effectDefs); }
+        public readonly NamedAssetCollection<EffectDef> effectDefs = new();
+        public static void Copy(ContentPack src, ContentPack dest) { dest.identifier = src.identifier; dest.effectDefs.Clear(); dest.effectDefs.Add(src.effectDefs.ToArray()); }
     }
 
     public static partial class ContentManager
@@ -241,7 +208,7 @@ namespace RoR2.Projectile
     {
         public GameObject impactEffect;
         public float radius = 2.5f;
-        readonly HashSet<HealthComponent> hit = new HashSet<HealthComponent>();
+        readonly HashSet<HealthComponent> hit = new();
         void FixedUpdate() => global::On.RoR2.Projectile.ProjectileOverlapAttack.RunFixedUpdate(this, self =>
         {
             var owner = self.GetComponent<ProjectileController>()?.owner;
@@ -279,16 +246,14 @@ namespace EntityStates.Seeker
         GameObject areaIndicatorInstance; bool fired;
         public override void OnEnter()
         {
-            base.OnEnter();
-            var body = outer.GetComponent<RoR2.CharacterBody>();
+            base.OnEnter(); var body = outer.GetComponent<RoR2.CharacterBody>();
             areaIndicatorInstance = UnityEngine.Object.Instantiate(areaIndicatorPrefab, body.transform.position + body.inputBank.aimDirection * maxDistance, Quaternion.identity);
             areaIndicatorInstance.GetComponent<RoR2.UnseenHandIndicator>().caster = body;
         }
         public override void FixedUpdate() => global::On.EntityStates.Seeker.UnseenHand.RunFixedUpdate(this, self => self.Strike());
         void Strike()
         {
-            base.FixedUpdate();
-            if (fired || fixedAge < fireDelay) return;
+            base.FixedUpdate(); if (fired || fixedAge < fireDelay) return;
             fired = true; RoR2.EffectManager.SpawnEffect(muzzleFlashEffect, new RoR2.EffectData { origin = areaIndicatorInstance.transform.position, scale = 4 }, true);
         }
         public override void OnExit() { if (areaIndicatorInstance) UnityEngine.Object.Destroy(areaIndicatorInstance); base.OnExit(); }
@@ -301,8 +266,7 @@ namespace EntityStates.Seeker
         Transform chargeVfxInstanceTransform;
         public override void OnEnter()
         {
-            base.OnEnter();
-            var hand = outer.GetComponent<RoR2.ModelLocator>().modelTransform.GetComponent<RoR2.ChildLocator>().FindChild("HandR");
+            base.OnEnter(); var hand = outer.GetComponent<RoR2.ModelLocator>().modelTransform.GetComponent<RoR2.ChildLocator>().FindChild("HandR");
             chargeVfxInstanceTransform = UnityEngine.Object.Instantiate(chargeVfxPrefab, hand).transform;
             RoR2.EffectManager.SimpleMuzzleFlash(muzzleflashEffectPrefab, gameObject, "HandR", false);
         }
@@ -321,8 +285,7 @@ namespace EntityStates.Seeker
         public override void Update() => global::On.EntityStates.Seeker.Meditate.RunUpdate(this, self => self.Sit());
         void Sit()
         {
-            base.Update();
-            if (succeeded || age < duration) return;
+            base.Update(); if (succeeded || age < duration) return;
             succeeded = true; RoR2.EffectManager.SpawnEffect(chakra7 ? chakra7SuccessEffectPrefab : successEffectPrefab, new RoR2.EffectData { origin = outer.transform.position, scale = 3 }, true);
         }
         public override void OnExit() { if (lotus) UnityEngine.Object.Destroy(lotus); base.OnExit(); }
@@ -331,11 +294,10 @@ namespace EntityStates.Seeker
 
 namespace On
 {
-    /// <summary>The hooks on one method in the order added; Fold wraps them around the game's own body, so the hook added
-    /// last runs first and each orig calls the one added before it.</summary>
+    /// <summary>The hooks on one method; Fold wraps them around the game's own body (the last added runs first).</summary>
     sealed class HookList<THook> where THook : Delegate
     {
-        readonly List<THook> hooks = new List<THook>();
+        readonly List<THook> hooks = new();
         internal void Add(THook hook) => hooks.Add(hook);
         internal void Remove(THook hook) => hooks.Remove(hook);
         internal TOrig Fold<TOrig>(TOrig native, Func<THook, TOrig, TOrig> wrap) { var call = native; foreach (var h in hooks.ToArray()) call = wrap(h, call); return call; }
@@ -351,8 +313,7 @@ namespace On.RoR2
         public delegate void hook_SpawnEffect_GameObject_EffectData_bool(orig_SpawnEffect_GameObject_EffectData_bool orig, GameObject effectPrefab, ED effectData, bool transmit);
         public delegate void orig_SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit);
         public delegate void hook_SimpleMuzzleFlash(orig_SimpleMuzzleFlash orig, GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit);
-        static readonly HookList<hook_SpawnEffect_GameObject_EffectData_bool> spawn = new HookList<hook_SpawnEffect_GameObject_EffectData_bool>();
-        static readonly HookList<hook_SimpleMuzzleFlash> muzzle = new HookList<hook_SimpleMuzzleFlash>();
+        static readonly HookList<hook_SpawnEffect_GameObject_EffectData_bool> spawn = new(); static readonly HookList<hook_SimpleMuzzleFlash> muzzle = new();
         public static event hook_SpawnEffect_GameObject_EffectData_bool SpawnEffect_GameObject_EffectData_bool { add => spawn.Add(value); remove => spawn.Remove(value); }
         public static event hook_SimpleMuzzleFlash SimpleMuzzleFlash { add => muzzle.Add(value); remove => muzzle.Remove(value); }
         internal static void RunSpawn(GameObject p, ED d, bool t, orig_SpawnEffect_GameObject_EffectData_bool native) => spawn.Fold(native, (h, o) => (a, b, c) => h(o, a, b, c))(p, d, t);
@@ -364,8 +325,7 @@ namespace On.RoR2
         public delegate void hook_UnlockGateEffects(orig_UnlockGateEffects orig, SC self, byte value);
         public delegate void orig_UnlockPalmBlastEffects(SC self, byte value);
         public delegate void hook_UnlockPalmBlastEffects(orig_UnlockPalmBlastEffects orig, SC self, byte value);
-        static readonly HookList<hook_UnlockGateEffects> gate = new HookList<hook_UnlockGateEffects>();
-        static readonly HookList<hook_UnlockPalmBlastEffects> palm = new HookList<hook_UnlockPalmBlastEffects>();
+        static readonly HookList<hook_UnlockGateEffects> gate = new(); static readonly HookList<hook_UnlockPalmBlastEffects> palm = new();
         public static event hook_UnlockGateEffects UnlockGateEffects { add => gate.Add(value); remove => gate.Remove(value); }
         public static event hook_UnlockPalmBlastEffects UnlockPalmBlastEffects { add => palm.Add(value); remove => palm.Remove(value); }
         internal static void RunGate(SC s, byte v, orig_UnlockGateEffects native) => gate.Fold(native, (h, o) => (a, b) => h(o, a, b))(s, v);
@@ -380,7 +340,7 @@ namespace On.RoR2.Projectile
     {
         public delegate void orig_FixedUpdate(POA self);
         public delegate void hook_FixedUpdate(orig_FixedUpdate orig, POA self);
-        static readonly HookList<hook_FixedUpdate> fixedUpdate = new HookList<hook_FixedUpdate>();
+        static readonly HookList<hook_FixedUpdate> fixedUpdate = new();
         public static event hook_FixedUpdate FixedUpdate { add => fixedUpdate.Add(value); remove => fixedUpdate.Remove(value); }
         internal static void RunFixedUpdate(POA self, orig_FixedUpdate native) => fixedUpdate.Fold(native, (h, o) => s => h(o, s))(self);
     }
@@ -388,7 +348,7 @@ namespace On.RoR2.Projectile
     {
         public delegate void orig_Detonate(PIE self);
         public delegate void hook_Detonate(orig_Detonate orig, PIE self);
-        static readonly HookList<hook_Detonate> detonate = new HookList<hook_Detonate>();
+        static readonly HookList<hook_Detonate> detonate = new();
         public static event hook_Detonate Detonate { add => detonate.Add(value); remove => detonate.Remove(value); }
         internal static void RunDetonate(PIE self, orig_Detonate native) => detonate.Fold(native, (h, o) => s => h(o, s))(self);
     }
@@ -401,7 +361,7 @@ namespace On.EntityStates.Seeker
     {
         public delegate void orig_FixedUpdate(UH self);
         public delegate void hook_FixedUpdate(orig_FixedUpdate orig, UH self);
-        static readonly HookList<hook_FixedUpdate> fixedUpdate = new HookList<hook_FixedUpdate>();
+        static readonly HookList<hook_FixedUpdate> fixedUpdate = new();
         public static event hook_FixedUpdate FixedUpdate { add => fixedUpdate.Add(value); remove => fixedUpdate.Remove(value); }
         internal static void RunFixedUpdate(UH self, orig_FixedUpdate native) => fixedUpdate.Fold(native, (h, o) => s => h(o, s))(self);
     }
@@ -409,7 +369,7 @@ namespace On.EntityStates.Seeker
     {
         public delegate void orig_Update(MD self);
         public delegate void hook_Update(orig_Update orig, MD self);
-        static readonly HookList<hook_Update> update = new HookList<hook_Update>();
+        static readonly HookList<hook_Update> update = new();
         public static event hook_Update Update { add => update.Add(value); remove => update.Remove(value); }
         internal static void RunUpdate(MD self, orig_Update native) => update.Fold(native, (h, o) => s => h(o, s))(self);
     }
