@@ -44,7 +44,7 @@ public sealed class NativeSkinItemAttachments : ISkinEffectDriver {
     if(disposed)return;moved.RemoveAll(m=>!m.Item);
     foreach(var (native,a) in pairs){
       if(!native||!a)continue;
-      for(int i=native.childCount-1;i>=0;i--){var c=native.GetChild(i);if(keep.Contains(c)||locator.FindChild(c.name)==c)continue;moved.Add((c,native));c.SetParent(a,false);}
+      for(int i=native.childCount-1;i>=0;i--){var c=native.GetChild(i);if(keep.Contains(c)||Array.Exists(locator.transformPairs,x=>x.transform==c))continue;moved.Add((c,native));c.SetParent(a,false);}
     }
   }
   public void Dispose(){

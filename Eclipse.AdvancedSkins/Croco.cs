@@ -17,12 +17,12 @@ public static class CrocoStateMotionSource {
   /// <summary>Throws when a clip the table needs is missing; slash_left, slash_right, slam, aim_pitch and aim_yaw are optional.</summary>
   public static void ValidateBank(MotionBank bank){if(bank==null)throw new ArgumentNullException(nameof(bank));foreach(var id in Required)bank.Find(id);}
 }
-/// <summary>Samples a Croco model's animator through the state table. With sampleAim the aim cycles drive additive aim clips.</summary>
+/// <summary>Samples a Croco model's animator (which must have a Body layer) through the state table. With sampleAim the aim cycles drive additive aim clips.</summary>
 public sealed class CrocoModelMotionSource : ISkinMotionSource {
   readonly Animator animator; readonly MotionBank bank; readonly bool sampleAim; readonly CharacterModel model;
   public CrocoModelMotionSource(Animator animator,MotionBank bank,bool sampleAim){
     this.animator=animator?animator:throw new ArgumentNullException(nameof(animator));this.bank=bank??throw new ArgumentNullException(nameof(bank));
-    CrocoStateMotionSource.ValidateBank(bank);this.sampleAim=sampleAim;model=animator.GetComponent<CharacterModel>();
+    CrocoStateMotionSource.ValidateBank(bank);if(animator.GetLayerIndex("Body")<0)throw new InvalidOperationException("Croco animator has no Body layer");this.sampleAim=sampleAim;model=animator.GetComponent<CharacterModel>();
   }
   WeightedMotion At(string id,float normalized,float weight){var c=bank.Find(id);return new WeightedMotion(c,c.Loop?normalized-(float)Math.Floor(normalized):Mathf.Clamp01(normalized),weight);}
   WeightedMotion[] Move(float normalized){
