@@ -106,8 +106,6 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public AssetReferenceT<Material> defaultMaterialAddress;
-            public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
         }
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
         public CharacterBody body;

@@ -78,7 +78,6 @@ namespace RoR2
         public static GameObject FindBodyPrefab(string name) => ready ? bodyPrefabs.FirstOrDefault(b => b.name == name) : null;
         public static BodyIndex FindBodyIndex(string name) => (BodyIndex)bodyPrefabs.FindIndex(b => b.name == name);
         public static BodyIndex FindBodyIndex(GameObject body) => (BodyIndex)bodyPrefabs.FindIndex(b => b == body);
-        public static GameObject GetBodyPrefab(BodyIndex index) => (int)index >= 0 && (int)index < bodyPrefabs.Count ? bodyPrefabs[(int)index] : null;
     }
 
     public sealed partial class SurvivorDef : ScriptableObject
@@ -108,7 +107,6 @@ namespace RoR2
         }
         public static SkinDef GetBodySkinDef(BodyIndex body, int skin) =>
             (int)body >= 0 && (int)body < bodySkins.Length && skin >= 0 && skin < bodySkins[(int)body].Length ? bodySkins[(int)body][skin] : null;
-        public static SkinDef[] GetBodySkinDefs(BodyIndex body) => (int)body >= 0 && (int)body < bodySkins.Length ? bodySkins[(int)body] : new SkinDef[0];
     }
 
     public static class RoR2Application

@@ -32,8 +32,6 @@ namespace UnityEngine
             current = current.Append(initial).ToArray(); previous = previous.Append(initial).ToArray();
             times = times.Append(0f).ToArray(); transitions = transitions.Append(0f).ToArray();
         }
-        public int layerCount => layerNames.Count;
-        public string GetLayerName(int layer) => layerNames[layer];
         public int GetLayerIndex(string name) => layerNames.IndexOf(name);
         public void Play(string state, int layer = -1, float normalizedTime = 0)
         {
@@ -44,7 +42,6 @@ namespace UnityEngine
                 current[i] = state; times[i] = normalizedTime * length;
             }
         }
-        public void CrossFadeInFixedTime(string state, float seconds, int layer = -1) { Play(state, layer); for (int i = 0; i < transitions.Length; i++) if (transitions[i] > 0) transitions[i] = seconds; }
         public void Update(float dt)
         {
             for (int i = 0; i < layerNames.Count; i++) { times[i] += dt * speed; transitions[i] = Math.Max(0, transitions[i] - dt); }

@@ -23,7 +23,6 @@ namespace UnityEngine
         public override string ToString() => name;
         internal virtual void DestroyNow() { destroyed = true; }
         public static void Destroy(Object o) { if (o) Engine.pendingDestroy.Add(o); }
-        public static void DestroyImmediate(Object o) { if (o) o.DestroyNow(); }
         public static void DontDestroyOnLoad(Object o) { }
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent);
@@ -49,7 +48,6 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool activeInHierarchy => !destroyed && activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         internal bool Live => activeInHierarchy && transform.root.gameObject.inWorld;
         public Scene scene => new Scene(transform.root.gameObject.inWorld && !destroyed);
@@ -141,17 +139,16 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         internal bool awoken, started, onEnabled;
-        public Coroutine StartCoroutine(IEnumerator routine) { var c = new Coroutine(routine, this); Engine.coroutines.Add(c); c.Step(); return c; }
     }
 
-    public sealed class Coroutine
+    /// <summary>A routine stepped once a frame; a yielded IEnumerator runs to its end first.</summary>
+    internal sealed class Coroutine
     {
-        readonly Stack<IEnumerator> stack = new Stack<IEnumerator>(); readonly MonoBehaviour owner;
+        readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
-        internal Coroutine(IEnumerator r, MonoBehaviour owner) { stack.Push(r); this.owner = owner; }
+        internal Coroutine(IEnumerator r) { stack.Push(r); }
         internal void Step()
         {
-            if (owner && !owner.isActiveAndEnabled) return;
             while (stack.Count > 0)
             {
                 var top = stack.Peek();
@@ -207,8 +204,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
         public void Rotate(Vector3 eulers, Space space) { var q = Quaternion.Euler(eulers); if (space == Space.Self) localRotation = localRotation * q; else rotation = q * rotation; }
@@ -249,8 +244,6 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type t) { } }
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public readonly int order; public DefaultExecutionOrder(int order) { this.order = order; } }
 
     /// <summary>The stand-in's engine loop: lifecycle messages, frames, deferred destruction and cloning.</summary>
@@ -261,7 +254,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> world = new List<GameObject>();
         internal static readonly List<Object> pendingDestroy = new List<Object>();
         internal static readonly List<MonoBehaviour> live = new List<MonoBehaviour>();
-        internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         /// <summary>Runs before each frame's Update; the game stand-in uses it for its own systems.</summary>
         public static event Action BeforeUpdate;
@@ -308,7 +300,7 @@ namespace UnityEngine
 
         static int Order(MonoBehaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
 
-        /// <summary>Plays one frame of dt seconds: FixedUpdate, Start, Update, coroutines, LateUpdate, then destruction.</summary>
+        /// <summary>Plays one frame of dt seconds: Start, FixedUpdate, Update, LateUpdate, then destruction.</summary>
         public static void Step(float dt = 1f / 60f)
         {
             Time.deltaTime = dt; Time.fixedDeltaTime = dt; Time.time += dt; Time.frameCount++;
@@ -319,7 +311,6 @@ namespace UnityEngine
             foreach (var b in list) if (b.isActiveAndEnabled) Send(b, "Update");
             // Animators (not MonoBehaviours) advance after Update, before LateUpdate, as the engine orders them.
             foreach (var a in world.Where(g => g.Live).SelectMany(g => g.GetComponents<Animator>()).ToList()) if (a.isActiveAndEnabled) Send(a, "Update");
-            foreach (var c in coroutines.ToList()) { c.Step(); if (c.done) coroutines.Remove(c); }
             foreach (var b in list) if (b.isActiveAndEnabled) Send(b, "LateUpdate");
             Flush();
         }
@@ -333,7 +324,7 @@ namespace UnityEngine
         /// <summary>Runs a routine as a coroutine to its end, one step a frame.</summary>
         public static void Run(IEnumerator routine, int maxFrames = 100000)
         {
-            var c = new Coroutine(routine, null);
+            var c = new Coroutine(routine);
             for (int i = 0; i < maxFrames && !c.done; i++) { c.Step(); if (!c.done) Step(); }
         }
 

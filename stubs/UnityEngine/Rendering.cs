@@ -71,13 +71,12 @@ namespace UnityEngine
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
         readonly HashSet<string> keywords = new HashSet<string>();
         public Shader shader;
-        public int renderQueue = 2000;
         public Material(Shader shader) { this.shader = shader; name = ""; }
         public Material(Material source) { CopyFrom(source); }
         internal Material() { }
         internal void CopyFrom(Material m)
         {
-            shader = m.shader; name = m.name; renderQueue = m.renderQueue;
+            shader = m.shader; name = m.name;
             foreach (var p in m.values) values[p.Key] = p.Value; foreach (var k in m.keywords) keywords.Add(k);
         }
         public bool HasProperty(string property) => shader && shader.properties.Contains(property);
@@ -89,14 +88,12 @@ namespace UnityEngine
         public Color GetColor(string property) => values.TryGetValue(property, out var v) && v is Color c ? c : Color.white;
         public void SetFloat(string property, float value) => Set(property, value);
         public float GetFloat(string property) => Get<float>(property);
-        public void SetInt(string property, int value) => Set(property, (float)value);
         public void SetTextureScale(string property, Vector2 value) => Set(property + "_ST.scale", value);
         public void SetTextureOffset(string property, Vector2 value) => Set(property + "_ST.offset", value);
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -129,8 +126,6 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color c) { Check(); pixels[y * width + x] = c; }
         public Color GetPixel(int x, int y) { Check(); return pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)]; }
         public void SetPixels32(Color32[] colors) { Check(); if (colors.Length != pixels.Length) throw new ArgumentException("Pixel count does not match the texture size."); pixels = (Color32[])colors.Clone(); }
-        public void SetPixels(Color[] colors) => SetPixels32(colors.Select(c => (Color32)c).ToArray());
-        public Color32[] GetPixels32() { Check(); return (Color32[])pixels.Clone(); }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { Check(); if (makeNoLongerReadable) readable = false; }
         internal bool Decode(byte[] data, bool markNonReadable)
@@ -179,7 +174,6 @@ namespace UnityEngine
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
     }
 
     public sealed partial class SkinnedMeshRenderer : Renderer
@@ -226,7 +220,6 @@ namespace UnityEngine
     {
         static readonly System.Text.Json.JsonSerializerOptions options = new System.Text.Json.JsonSerializerOptions { IncludeFields = true };
         public static T FromJson<T>(string json) => System.Text.Json.JsonSerializer.Deserialize<T>(json, options);
-        public static string ToJson(object o) => System.Text.Json.JsonSerializer.Serialize(o, o.GetType(), options);
     }
 }
 
