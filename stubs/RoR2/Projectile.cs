@@ -1,5 +1,6 @@
 // Stand-in for the game (Risk of Rain 2, namespace RoR2.Projectile): projectile controllers and their ghosts, the
 // projectile catalog, firing, and the MMHOOK-style hook on ProjectileController.Start (namespace On.RoR2.Projectile).
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -45,10 +46,22 @@ namespace RoR2.Projectile
         /// <summary>Spawns a projectile in the world owned by owner; its Start (and ghost) follows on the next frame.</summary>
         public static GameObject FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner)
         {
-            var p = Object.Instantiate(prefab, position, rotation);
+            var p = UnityEngine.Object.Instantiate(prefab, position, rotation);
             p.GetComponent<ProjectileController>().owner = owner;
             return p;
         }
+    }
+}
+
+namespace On
+{
+    /// <summary>The hooks on one method; Fold wraps them around the game's own body (the last added runs first).</summary>
+    sealed class HookList<THook> where THook : Delegate
+    {
+        readonly List<THook> hooks = new();
+        internal void Add(THook hook) => hooks.Add(hook);
+        internal void Remove(THook hook) => hooks.Remove(hook);
+        internal TOrig Fold<TOrig>(TOrig native, Func<THook, TOrig, TOrig> wrap) { var call = native; foreach (var h in hooks.ToArray()) call = wrap(h, call); return call; }
     }
 }
 
@@ -58,13 +71,8 @@ namespace On.RoR2.Projectile
     {
         public delegate void orig_Start(global::RoR2.Projectile.ProjectileController self);
         public delegate void hook_Start(orig_Start orig, global::RoR2.Projectile.ProjectileController self);
-        static readonly List<hook_Start> start = new List<hook_Start>();
-        /// <summary>Each hook wraps those added before it; the innermost orig is the game's own Start.</summary>
+        static readonly HookList<hook_Start> start = new();
         public static event hook_Start Start { add => start.Add(value); remove => start.Remove(value); }
-        internal static void RunStart(global::RoR2.Projectile.ProjectileController self)
-        {
-            orig_Start Chain(int i) => i < 0 ? s => s.OrigStart() : s => start[i](Chain(i - 1), s);
-            Chain(start.Count - 1)(self);
-        }
+        internal static void RunStart(global::RoR2.Projectile.ProjectileController self) => start.Fold<orig_Start>(s => s.OrigStart(), (h, o) => s => h(o, s))(self);
     }
 }

@@ -292,18 +292,6 @@ namespace EntityStates.Seeker
     }
 }
 
-namespace On
-{
-    /// <summary>The hooks on one method; Fold wraps them around the game's own body (the last added runs first).</summary>
-    sealed class HookList<THook> where THook : Delegate
-    {
-        readonly List<THook> hooks = new();
-        internal void Add(THook hook) => hooks.Add(hook);
-        internal void Remove(THook hook) => hooks.Remove(hook);
-        internal TOrig Fold<TOrig>(TOrig native, Func<THook, TOrig, TOrig> wrap) { var call = native; foreach (var h in hooks.ToArray()) call = wrap(h, call); return call; }
-    }
-}
-
 namespace On.RoR2
 {
     using ED = global::RoR2.EffectData; using SC = global::RoR2.SeekerController;

@@ -39,30 +39,16 @@ namespace RoR2
                     try { if (m.Invoke(null, null) is IEnumerator e) running.Add((m, new Coroutine(e))); }
                     catch (TargetInvocationException e) { Debug.LogError("Initializer " + m.DeclaringType.Name + "." + m.Name + " failed: " + e.InnerException); }
                 }
-                foreach (var r in running.ToList()) if (!r.routine.Step()) running.Remove(r);
+                foreach (var r in running.ToList())
+                {
+                    bool more;
+                    try { more = r.routine.Step(); }
+                    catch (Exception e) { Debug.LogError("Initializer " + r.method.DeclaringType.Name + "." + r.method.Name + " failed: " + e); more = false; }
+                    if (!more) running.Remove(r);
+                }
                 if (pending.Count > 0 && running.Count == 0 && pending.All(m => Needs(m).Any(Waits)))
                     throw new InvalidOperationException("Initializer dependencies form a cycle.");
                 if (running.Count > 0) Engine.Step();
-            }
-        }
-
-        sealed class Coroutine
-        {
-            readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-            public Coroutine(IEnumerator e) { stack.Push(e); }
-            /// <summary>Runs to the next plain yield; a yielded IEnumerator runs to its end first.</summary>
-            public bool Step()
-            {
-                while (stack.Count > 0)
-                {
-                    bool more;
-                    try { more = stack.Peek().MoveNext(); }
-                    catch (Exception e) { Debug.LogError("Initializer failed: " + e); return false; }
-                    if (!more) { stack.Pop(); continue; }
-                    if (stack.Peek().Current is IEnumerator inner) { stack.Push(inner); continue; }
-                    return true;
-                }
-                return false;
             }
         }
     }

@@ -141,22 +141,22 @@ namespace UnityEngine
         internal bool awoken, started, onEnabled;
     }
 
-    /// <summary>A routine stepped once a frame; a yielded IEnumerator runs to its end first.</summary>
-    internal sealed class Coroutine
+    /// <summary>The stand-in's coroutine: a routine stepped once a frame; a yielded IEnumerator runs to its end first.</summary>
+    public sealed class Coroutine
     {
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
-        internal bool done;
-        internal Coroutine(IEnumerator r) { stack.Push(r); }
-        internal void Step()
+        public Coroutine(IEnumerator r) { stack.Push(r); }
+        /// <summary>Runs to the next plain yield; false once the routine has ended.</summary>
+        public bool Step()
         {
             while (stack.Count > 0)
             {
                 var top = stack.Peek();
                 if (!top.MoveNext()) { stack.Pop(); continue; }
                 if (top.Current is IEnumerator inner) { stack.Push(inner); continue; }
-                return;
+                return true;
             }
-            done = true;
+            return false;
         }
     }
 
@@ -325,7 +325,7 @@ namespace UnityEngine
         public static void Run(IEnumerator routine, int maxFrames = 100000)
         {
             var c = new Coroutine(routine);
-            for (int i = 0; i < maxFrames && !c.done; i++) { c.Step(); if (!c.done) Step(); }
+            for (int i = 0; i < maxFrames && c.Step(); i++) Step();
         }
 
         internal static Object Clone(Object original, Transform parent)
