@@ -66,16 +66,12 @@ namespace EntityStates.Croco
             if (body.isSprinting) motor.velocity = new Vector3(motor.velocity.x * 1.45f, motor.velocity.y, motor.velocity.z * 1.45f);
             if (body.inputBank.jump.justPressed && motor.isGrounded) motor.velocity.y = 12;
         }
-        public override void Update()
+        protected override string BodyState(Animator animator, Vector3 v)
         {
-            age += Time.deltaTime;
-            var animator = body && body.modelLocator && body.modelLocator.modelTransform ? body.modelLocator.modelTransform.GetComponent<Animator>() : null;
-            int layer = animator ? animator.GetLayerIndex("Body") : -1; if (layer < 0) return;
-            var motor = body.characterMotor; var v = motor.velocity; var t = body.transform;
+            var t = body.transform;
             animator.SetFloat("forwardSpeed", Vector3.Dot(v, t.forward) / body.moveSpeed); animator.SetFloat("rightSpeed", Vector3.Dot(v, t.right) / body.moveSpeed);
             animator.SetBool("isSprinting", body.isSprinting);
-            string want = !motor.isGrounded ? v.y > 0 ? "Jump" : "AscendDescend" : new Vector3(v.x, 0, v.z).magnitude > .1f ? body.isSprinting ? "Sprint" : "Run" : "Idle";
-            if (!animator.GetCurrentAnimatorStateInfo(layer).IsName(want)) animator.Play(want, layer);
+            return !body.characterMotor.isGrounded ? v.y > 0 ? "Jump" : "AscendDescend" : body.isSprinting && base.BodyState(animator, v) == "Run" ? "Sprint" : base.BodyState(animator, v);
         }
     }
 

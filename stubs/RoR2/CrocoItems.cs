@@ -12,10 +12,7 @@ namespace RoR2
         {
             var locator = GetComponent<ChildLocator>(); var child = locator ? locator.FindChild(childName) : null;
             if (!child) return null;
-            var display = new GameObject("DisplayItem" + itemName); display.transform.SetParent(child, false);
-            display.transform.localPosition = localPosition;
-            display.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = itemName, vertices = new[] { Vector3.zero, Vector3.right * .1f, Vector3.up * .1f }, triangles = new[] { 0, 1, 2 } };
-            display.AddComponent<MeshRenderer>().sharedMaterials = new[] { Game.NewMaterial("mat" + itemName) };
+            var display = Game.Part(child, "DisplayItem" + itemName, false); display.transform.localPosition = localPosition;
             return display;
         }
     }

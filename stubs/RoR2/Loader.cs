@@ -70,7 +70,7 @@ namespace RoR2
             m.RecalculateBounds(); r.localBounds = m.bounds;
         }
 
-        static GameObject Part(Transform parent, string name, bool line)
+        internal static GameObject Part(Transform parent, string name, bool line)
         {
             var g = new GameObject(name); g.transform.SetParent(parent, false);
             if (line) { var l = g.AddComponent<LineRenderer>(); l.sharedMaterial = NewMaterial("matLoaderTether"); l.positionCount = 2; return g; }
@@ -137,9 +137,11 @@ namespace EntityStates
             base.Update();
             var animator = body && body.modelLocator && body.modelLocator.modelTransform ? body.modelLocator.modelTransform.GetComponent<Animator>() : null;
             int layer = animator ? animator.GetLayerIndex("Body") : -1; if (layer < 0) return;
-            var v = body.characterMotor.velocity; string want = new Vector3(v.x, 0, v.z).magnitude > .1f ? "Run" : "Idle";
+            string want = BodyState(animator, body.characterMotor.velocity);
             if (!animator.GetCurrentAnimatorStateInfo(layer).IsName(want)) animator.Play(want, layer);
         }
+        /// <summary>The Body layer's state for this velocity.</summary>
+        protected virtual string BodyState(Animator animator, Vector3 v) => new Vector3(v.x, 0, v.z).magnitude > .1f ? "Run" : "Idle";
     }
 }
 
