@@ -48,7 +48,6 @@ public class AnimalTests
     }
     static object Constraint(AdvancedSkinModel m) => typeof(AdvancedSkinModel).GetField("constraint", Private).GetValue(m);
     static Transform B(SkinnedMeshRenderer r, string name) => r.bones.First(b => b.name == name);
-    static void Done(CharacterBody body) { UnityEngine.Object.Destroy(body.gameObject); Started.Frames(1); }
 
     [Fact]
     public void GoodBoyAndBogHopperRegisterOnCrocoBodyAndDisplay()
@@ -78,7 +77,7 @@ public class AnimalTests
         Assert.Equal(0, Raised(Constraint(model))); Assert.True(Feet.Min(f => B(r, f).position.y) < 0);
         Game.SetSkin(body, 0); Started.Frames(1);
         Assert.Equal(native, item.parent); Assert.Equal(Vector3.zero, item.localPosition);
-        Done(body);
+        Started.Done(body);
     }
 
     [Fact]
@@ -95,7 +94,7 @@ public class AnimalTests
         float low = Enumerable.Range(0, w.Length).Where(i => r.bones[w[i].boneIndex0] == B(r, "Body"))
             .Min(i => (r.bones[w[i].boneIndex0].localToWorldMatrix * m.bindposes[w[i].boneIndex0]).MultiplyPoint3x4(m.vertices[i]).y);
         Assert.InRange(low, -1e-3f, .01f);
-        Done(body);
+        Started.Done(body);
     }
 
     [Theory]

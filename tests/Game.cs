@@ -53,6 +53,8 @@ static class Started
     public static SkinDef[] DisplaySkins(string body) => SurvivorCatalog.FindSurvivorDefFromBody(BodyCatalog.FindBodyPrefab(body)).displayPrefab.GetComponentInChildren<ModelSkinController>(true).skins;
     public static int SkinIndex(string body, string name) => Array.FindIndex(Skins(body), s => s.name == name);
     public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Step(); }
+    /// <summary>Destroys what a test spawned (a component stands for its GameObject) and lets the frame end.</summary>
+    public static void Done(params UnityEngine.Object[] all) { foreach (var o in all) if (o) UnityEngine.Object.Destroy(o is Component c ? c.gameObject : o); Frames(1); }
 
     /// <summary>Runs the host on a copy of the built plug-ins, after change edits the copy; returns what it printed.</summary>
     public static string RunHost(Action<string> change)

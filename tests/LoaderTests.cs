@@ -23,7 +23,6 @@ public class LoaderTests
         return (body, body.modelLocator.modelTransform.GetComponentsInChildren<SkinnedMeshRenderer>().First(x => x.name == "PilotFemaleMesh"));
     }
     static Transform Bone(Transform under, string name) => under.GetComponentsInChildren<Transform>(true).First(b => b.name == name);
-    static void Done(CharacterBody body) { UnityEngine.Object.Destroy(body.gameObject); Started.Frames(1); }
 
     [Fact]
     public void ThreeTiersRegisterOnBodyAndDisplay()
@@ -46,7 +45,7 @@ public class LoaderTests
         Game.SetSkin(body, 0); Started.Frames(1);
         Assert.True(r.bones.All(b => b.IsChildOf(model.Find("LoaderArmature")))); Assert.Equal("base", r.rootBone.name);
         Assert.Equal(r.sharedMesh.bounds, r.localBounds); Assert.NotEqual(worn, r.localBounds);
-        Done(body);
+        Started.Done(body);
     }
 
     [Fact]
@@ -58,7 +57,7 @@ public class LoaderTests
         Assert.True(Off() > .05f && early < Off(), early + " then " + Off());
         body.characterMotor.velocity = new Vector3(0, 8, 0); Started.Frames(4);
         Assert.False(body.characterMotor.isGrounded); Assert.True(Off() < .002f);
-        Done(body);
+        Started.Done(body);
     }
 
     [Theory]
@@ -75,7 +74,7 @@ public class LoaderTests
         float radius = tier == 2 ? .68f : .845f;
         Assert.True(Gap(Bone(armature, paw)) < radius - .1f, zone);
         Assert.InRange(Gap(r.bones.First(b => b.name == paw)), radius - .01f, radius + .01f);
-        Done(body);
+        Started.Done(body);
     }
 
     [Fact]
@@ -93,7 +92,7 @@ public class LoaderTests
         Started.Frames(65); Game.SetSkin(body, 0); Started.Frames(1);
         p = Fire(new FireHook());
         Assert.DoesNotContain(p.GetComponentsInChildren<Transform>(), x => x.name.StartsWith("EclipseLoader"));
-        Done(body);
+        Started.Done(body);
     }
 
     [Fact]
@@ -153,7 +152,7 @@ public class LoaderTests
             (() => animator.Play("BufferEmpty", 5), () => Started.Frames(10)),
             (() => body.healthComponent.health = 0, () => body.healthComponent.health = 100) })
         { block(); Assert.False(Gate()); undo(); Assert.True(Gate()); }
-        Done(body);
+        Started.Done(body);
     }
 
     [Theory]

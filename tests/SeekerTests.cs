@@ -20,7 +20,6 @@ public class SeekerTests
     static GameObject Asset(string key) => Addressables.LoadAssetAsync<GameObject>(key).WaitForCompletion();
     static CharacterBody Wear(bool bread = true, float x = 0)
     { var b = Game.Spawn("SeekerBody", bread ? Started.SkinIndex("SeekerBody", Skin) : 0, new Vector3(x, 0, 0)); Started.Frames(3); return b; }
-    static void Done(params GameObject[] all) { foreach (var g in all) if (g) UnityEngine.Object.Destroy(g); Started.Frames(1); }
     static int Bread(Component root, string shape) => root.GetComponentsInChildren<MeshFilter>(true).Count(f => f.name == "Breaditation_" + shape);
     static GameObject Fire(string key, Vector3 at, CharacterBody owner) { var p = ProjectileManager.FireProjectile(Asset(key), at, Quaternion.identity, owner.gameObject); Started.Frames(3); return p; }
 
@@ -29,7 +28,7 @@ public class SeekerTests
     {
         var all = UnityEngine.Object.FindObjectsOfType<EffectComponent>();
         var result = (all.Count(e => e.name == native + "(Clone)"), all.Where(e => e.name == "BreaditationCrumbBurst(Clone)").Select(b => Bread(b, "crumb") + Bread(b, "pretzel")).ToArray());
-        Done(all.Select(e => e.gameObject).ToArray()); return result;
+        Started.Done(all.Select(e => e.gameObject).ToArray()); return result;
     }
     static void AssertSpawned(string native, params int[] crumbs) { var (n, c) = Spawned(native); Assert.Equal(1, n); Assert.Equal(crumbs, c); }
 
@@ -56,7 +55,7 @@ public class SeekerTests
         Assert.Equal(new Vector3(8, 8, 8), shown.transform.Find("meshSeekerBody").GetComponent<SkinnedMeshRenderer>().localBounds.size);
         Game.SetSkin(body, 0); Started.Frames(1);
         Assert.Equal(r.sharedMesh.bounds, r.localBounds);
-        Done(body.gameObject, display);
+        Started.Done(body.gameObject, display);
     }
 
     [Fact]
@@ -66,7 +65,7 @@ public class SeekerTests
         Assert.Equal(new Color32(131, 103, 77, 255), hud.chakraDefaultColor); Assert.Equal(new Color32(75, 47, 32, 255), hud.chakraBurnedColor);
         Game.SetSkin(body, 0); Started.Frames(1);
         Assert.Equal(stock.chakraDefaultColor, hud.chakraDefaultColor); Assert.Equal(stock.chakraBurnedColor, hud.chakraBurnedColor);
-        Done(body.gameObject);
+        Started.Done(body.gameObject);
     }
 
     [Fact]
@@ -74,14 +73,14 @@ public class SeekerTests
     {
         var body = Wear(); var other = Wear(false, 4); Spawned("");
         var cyclone = Fire(Game.CycloneKey, other.transform.position, body);
-        AssertSpawned("SeekerCycloneImpact", 5); Done(cyclone);
+        AssertSpawned("SeekerCycloneImpact", 5); Started.Done(cyclone);
         Fire(Game.PunchKey, Vector3.forward * 2, body); Started.Frames(17);
         AssertSpawned("SeekerSpiritPunchExplosion", 8);
         body.GetComponent<SeekerController>().UnlockGateEffects(7); Started.Frames(2);
         AssertSpawned("SeekerGateHealingExplosion", 12);
         other.GetComponent<SeekerController>().UnlockGateEffects(7); Started.Frames(2); AssertSpawned("SeekerGateHealingExplosion");
         var theirs = Fire(Game.CycloneKey, body.transform.position, other); AssertSpawned("SeekerCycloneImpact");
-        Done(body.gameObject, other.gameObject, theirs);
+        Started.Done(body.gameObject, other.gameObject, theirs);
     }
 
     [Fact]
@@ -98,7 +97,7 @@ public class SeekerTests
         var lotus = model.Find("SeekerLotus(Clone)");
         Assert.Equal(9, Bread(lotus, "loaf")); Assert.False(lotus.Find("meshSeekerLotus").GetComponent<Renderer>().enabled);
         Started.Frames(30); AssertSpawned("SeekerMeditateSuccess", 12);
-        Done(body.gameObject);
+        Started.Done(body.gameObject);
     }
 
     [Fact]
@@ -111,7 +110,7 @@ public class SeekerTests
         Assert.Equal(17.5, effects.Find("Breaditation_pretzel").localEulerAngles.z, .1);
         seat.EjectPassenger(); Started.Frames(1);
         Assert.True(trail.enabled); Assert.Null(effects.Find("Breaditation_pretzel"));
-        Done(body.gameObject, vehicle);
+        Started.Done(body.gameObject, vehicle);
     }
 
     [Fact]
@@ -123,13 +122,13 @@ public class SeekerTests
             var shot = Fire(Game.CycloneKey, new Vector3(0, 0, 20), owner); var vfx = shot.GetComponent<SeekerCycloneController>().projectileVfxRootObject;
             Assert.Equal(pretzels, Bread(shot.GetComponent<ProjectileController>().ghost, "pretzel"));
             Assert.Equal(pretzels > 0, vfx.GetComponentsInChildren<Renderer>(true).All(r => !r.enabled));
-            Done(shot);
+            Started.Done(shot);
         }
         var ghost = Fire(Game.PunchKey, new Vector3(0, 0, 20), body).GetComponent<ProjectileController>().ghost.transform;
         var loaf = ghost.Find("Breaditation_loaf"); float before = loaf.localEulerAngles.z; Started.Frames(3);
         Assert.Equal(before + 6, loaf.localEulerAngles.z, .05); Assert.False(ghost.Find("SeekerSpiritPunchGhostMesh").GetComponent<Renderer>().enabled);
         Assert.Null(Fire(Game.PunchKey, new Vector3(0, 0, 20), other).GetComponent<ProjectileController>().ghost.transform.Find("Breaditation_loaf"));
-        Done(body.gameObject, other.gameObject); Started.Frames(20); Spawned("");
+        Started.Done(body.gameObject, other.gameObject); Started.Frames(20); Spawned("");
     }
 
     [Fact]
@@ -191,7 +190,7 @@ public class SeekerTests
         hidden.enabled = true;
         ((IDisposable)lease).Dispose();
         Assert.True(shown.enabled); Assert.True(hidden.enabled);
-        Done(root);
+        Started.Done(root);
     }
 
     [Fact]
@@ -201,7 +200,7 @@ public class SeekerTests
         var theirs = new Color32(1, 2, 3, 255); hud.chakraGrantedColor = theirs;
         Game.SetSkin(body, 0); Started.Frames(1);
         Assert.Equal(theirs, hud.chakraGrantedColor); Assert.Equal(stock.chakraDefaultColor, hud.chakraDefaultColor);
-        Done(body.gameObject);
+        Started.Done(body.gameObject);
     }
 
     [Fact]
@@ -211,6 +210,6 @@ public class SeekerTests
         bool Own(CharacterBody b) => (bool)Started.Call(Part("BreadImpactRouting"), "Own", b);
         Assert.True(Own(wearer)); Assert.False(Own(plain)); Assert.False(Own(huntress)); Assert.False(Own(null));
         Game.SetSkin(wearer, 0); Assert.False(Own(wearer));
-        Done(wearer.gameObject, plain.gameObject, huntress.gameObject);
+        Started.Done(wearer.gameObject, plain.gameObject, huntress.gameObject);
     }
 }
