@@ -43,7 +43,7 @@ namespace RoR2
         /// <summary>Spawns a survivor's body in the world wearing a skin, as a run does.</summary>
         public static CharacterBody Spawn(string bodyName, int skinIndex, Vector3 position = default)
         {
-            var body = UnityEngine.Object.Instantiate(BodyCatalog.FindBodyPrefab(bodyName) ?? BodyCatalog.bodyPrefabs.First(b => b.name == bodyName), position, Quaternion.identity).GetComponent<CharacterBody>();
+            var body = UnityEngine.Object.Instantiate(BodyCatalog.bodyPrefabs.First(b => b.name == bodyName), position, Quaternion.identity).GetComponent<CharacterBody>();
             body.characterMotor.floor = position.y;
             SetSkin(body, skinIndex);
             return body;

@@ -53,6 +53,5 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => floats[name] = value;
         public bool GetBool(string name) => bools.TryGetValue(name, out var v) && v;
         public void SetBool(string name, bool value) => bools[name] = value;
-        void Update() { if (isActiveAndEnabled) Update(Time.deltaTime); }
     }
 }

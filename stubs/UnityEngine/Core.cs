@@ -255,8 +255,6 @@ namespace UnityEngine
         internal static readonly List<Object> pendingDestroy = new List<Object>();
         internal static readonly List<MonoBehaviour> live = new List<MonoBehaviour>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
-        /// <summary>Runs before each frame's Update; the game stand-in uses it for its own systems.</summary>
-        public static event Action BeforeUpdate;
         internal static IEnumerable<GameObject> Roots() => world.Where(g => g && !g.transform.parent && g.inWorld).ToList();
 
         /// <summary>Marks a root as a prefab held by the game: out of the world, so no messages run on it.</summary>
@@ -298,7 +296,13 @@ namespace UnityEngine
             foreach (var b in g.GetComponentsInChildren<MonoBehaviour>(false)) { if (!b.awoken) Wake(b); else if (b.enabled) Enable(b); }
         }
 
-        static int Order(MonoBehaviour b) => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+        static int Order(MonoBehaviour b)
+        {
+            var t = b.GetType();
+            if (!orders.TryGetValue(t, out var o)) orders[t] = o = t.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return o;
+        }
 
         /// <summary>Plays one frame of dt seconds: Start, FixedUpdate, Update, LateUpdate, then destruction.</summary>
         public static void Step(float dt = 1f / 60f)
@@ -307,10 +311,9 @@ namespace UnityEngine
             var list = live.Where(b => b && b.isActiveAndEnabled).OrderBy(Order).ToList();
             foreach (var b in list) if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
             foreach (var b in list) if (b.isActiveAndEnabled) Send(b, "FixedUpdate");
-            BeforeUpdate?.Invoke();
             foreach (var b in list) if (b.isActiveAndEnabled) Send(b, "Update");
             // Animators (not MonoBehaviours) advance after Update, before LateUpdate, as the engine orders them.
-            foreach (var a in world.Where(g => g.Live).SelectMany(g => g.GetComponents<Animator>()).ToList()) if (a.isActiveAndEnabled) Send(a, "Update");
+            foreach (var a in world.Where(g => g.Live).SelectMany(g => g.GetComponents<Animator>()).ToList()) if (a.isActiveAndEnabled) a.Update(dt);
             foreach (var b in list) if (b.isActiveAndEnabled) Send(b, "LateUpdate");
             Flush();
         }
