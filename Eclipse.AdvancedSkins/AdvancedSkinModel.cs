@@ -23,22 +23,22 @@ public static class AdvancedSkinRegistry {
     definition.Motion.Find(definition.FallbackClip);
     if(definition.Mesh.bindposes.Length!=definition.Motion.Bones.Length)throw new ArgumentException("Advanced skin mesh bones do not match its motion");
     if(!(definition.AirTransitionSeconds>=0)||!Rig.Finite(definition.AirTransitionSeconds))throw new ArgumentException("Air transition must be finite and not negative");
-    lock(byMesh){if(byMesh.ContainsKey(definition.Mesh))throw new InvalidOperationException("Mesh already registered: "+definition.Mesh.name);byMesh.Add(definition.Mesh,definition);}
+    if(byMesh.ContainsKey(definition.Mesh))throw new InvalidOperationException("Mesh already registered: "+definition.Mesh.name);byMesh.Add(definition.Mesh,definition);
   }
-  internal static AdvancedSkinDefinition Find(Mesh mesh){lock(byMesh)return mesh&&byMesh.TryGetValue(mesh,out var d)?d:null;}
+  internal static AdvancedSkinDefinition Find(Mesh mesh){return mesh&&byMesh.TryGetValue(mesh,out var d)?d:null;}
 }
 public static class AdvancedSkinApplications {
   static readonly Dictionary<SkinDef,Mesh> bySkin=new Dictionary<SkinDef,Mesh>();
   /// <summary>Ties a skin to a registered advanced mesh until the returned handle is disposed.</summary>
   public static IDisposable Register(SkinDef skin,Mesh mesh){
     if(!skin)throw new ArgumentNullException(nameof(skin));if(AdvancedSkinRegistry.Find(mesh)==null)throw new InvalidOperationException("Mesh has no advanced skin definition");
-    lock(bySkin){if(bySkin.ContainsKey(skin))throw new InvalidOperationException("Skin already tied: "+skin.name);bySkin.Add(skin,mesh);}
+    if(bySkin.ContainsKey(skin))throw new InvalidOperationException("Skin already tied: "+skin.name);bySkin.Add(skin,mesh);
     return new Tie(skin,mesh);
   }
-  internal static Mesh MeshFor(SkinDef skin){lock(bySkin)return skin&&bySkin.TryGetValue(skin,out var m)?m:null;}
+  internal static Mesh MeshFor(SkinDef skin){return skin&&bySkin.TryGetValue(skin,out var m)?m:null;}
   sealed class Tie : IDisposable {
     SkinDef skin; readonly Mesh mesh; internal Tie(SkinDef s,Mesh m){skin=s;mesh=m;}
-    public void Dispose(){lock(bySkin){if(skin!=null&&bySkin.TryGetValue(skin,out var m)&&m==mesh)bySkin.Remove(skin);skin=null;}}
+    public void Dispose(){if(skin!=null&&bySkin.TryGetValue(skin,out var m)&&m==mesh)bySkin.Remove(skin);skin=null;}
   }
 }
 /// <summary>On a model (body or display). Wears the advanced skin tied to the model's current skin while the renderer shows its mesh;
