@@ -80,16 +80,21 @@ namespace RoR2
             return g;
         }
 
-        /// <summary>An addressable projectile prefab (mesh child, tether line for the fists) with its ghost prefab.</summary>
-        static void LoaderProjectile(string name, string mesh, bool tether)
+        /// <summary>An addressable projectile prefab in the catalog, with its ghost prefab.</summary>
+        internal static GameObject Projectile(string key, string name)
         {
             var p = new GameObject(name); Engine.MakePrefab(p);
-            var ghost = new GameObject(name + "Ghost"); Engine.MakePrefab(ghost);
-            // The fists' ghosts carry their look; the pylon shows its mesh on the projectile itself.
-            ghost.AddComponent<ProjectileGhostController>(); if (tether) { Part(ghost.transform, mesh + "Ghost", false); Part(ghost.transform, "TetherGhost", true); }
-            Part(p.transform, mesh, false); if (tether) Part(p.transform, "Tether", true);
+            var ghost = new GameObject(name + "Ghost"); Engine.MakePrefab(ghost); ghost.AddComponent<ProjectileGhostController>();
             p.AddComponent<ProjectileController>().ghostPrefab = ghost;
-            ProjectileCatalog.projectilePrefabs.Add(p); Addressables.Catalog["RoR2/Base/Loader/" + name + ".prefab"] = p;
+            ProjectileCatalog.projectilePrefabs.Add(p); Addressables.Catalog[key] = p; return p;
+        }
+        /// <summary>A Loader projectile: its mesh child, and a tether line for the fists.</summary>
+        static void LoaderProjectile(string name, string mesh, bool tether)
+        {
+            var p = Projectile("RoR2/Base/Loader/" + name + ".prefab", name); var ghost = p.GetComponent<ProjectileController>().ghostPrefab;
+            // The fists' ghosts carry their look; the pylon shows its mesh on the projectile itself.
+            if (tether) { Part(ghost.transform, mesh + "Ghost", false); Part(ghost.transform, "TetherGhost", true); }
+            Part(p.transform, mesh, false); if (tether) Part(p.transform, "Tether", true);
         }
     }
 

@@ -23,11 +23,9 @@ namespace RoR2
             GameObject Prefab(string name, Transform parent = null) { var g = new GameObject(name); if (parent) g.transform.SetParent(parent, false); else Engine.MakePrefab(g); return g; }
             GameObject Effect(string name) { var g = Prefab(name); g.AddComponent<EffectComponent>(); ContentManager.allLoadedContentPacks[0].effectDefs.Add(new[] { new EffectDef(g) }); return g; }
             GameObject Shown(Transform parent, string name) { var g = Prefab(name, parent); g.AddComponent<MeshFilter>(); g.AddComponent<MeshRenderer>().sharedMaterial = NewMaterial("mat" + name); return g; }
-            GameObject Projectile(string name)
+            GameObject SeekerProjectile(string name)
             {
-                var ghost = Prefab(name + "Ghost"); ghost.AddComponent<ProjectileGhostController>(); Shown(ghost.transform, name + "GhostMesh");
-                var p = Prefab(name); p.AddComponent<ProjectileController>().ghostPrefab = ghost; ProjectileCatalog.projectilePrefabs.Add(p);
-                Addressables.Catalog["RoR2/DLC2/Seeker/" + name + ".prefab"] = p; return p;
+                var p = Projectile("RoR2/DLC2/Seeker/" + name + ".prefab", name); Shown(p.GetComponent<ProjectileController>().ghostPrefab.transform, name + "GhostMesh"); return p;
             }
             var body = Body("SeekerBody", "mdlSeeker", out var model);
             foreach (var (m, t) in new[] { ("Body", typeof(EntityStates.GenericCharacterMain)), ("Weapon", typeof(EntityStates.Idle)) })
@@ -70,11 +68,11 @@ namespace RoR2
             var ring = Prefab("BlastRadius", effects.transform); Shown(ring.transform, "BlastRadiusRing"); sojourn.blastRadiusIndicators = new[] { ring };
             Addressables.Catalog[SojournKey] = vehicle;
 
-            var cyclone = Projectile("SeekerCyclone"); var vfx = Prefab("CycloneVfx", cyclone.transform);
+            var cyclone = SeekerProjectile("SeekerCyclone"); var vfx = Prefab("CycloneVfx", cyclone.transform);
             Shown(vfx.transform, "CycloneSwirl"); Shown(vfx.transform, "CycloneDust");
             cyclone.AddComponent<SeekerCycloneController>().projectileVfxRootObject = vfx;
             cyclone.AddComponent<ProjectileOverlapAttack>().impactEffect = Effect("SeekerCycloneImpact");
-            Projectile("SeekerSpiritPunch").AddComponent<ProjectileImpactExplosion>().impactEffect = Effect("SeekerSpiritPunchExplosion");
+            SeekerProjectile("SeekerSpiritPunch").AddComponent<ProjectileImpactExplosion>().impactEffect = Effect("SeekerSpiritPunchExplosion");
         }
 
         /// <summary>Collects the content pack providers the mods added, then plays their load, generate and finalize steps
