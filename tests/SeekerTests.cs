@@ -204,6 +204,15 @@ public class SeekerTests
     }
 
     [Fact]
+    public void ADriverThatFailsForTheSameBodyLogsOnceAndIsNotRetried()
+    {
+        var body = Wear(); var other = Wear(false, 4); int Fallbacks() => Started.Log.Split("BREAD_NATIVE_EFFECTS_FALLBACK").Length;
+        int before = Fallbacks(); body.modelLocator.modelTransform.GetComponent<CharacterModel>().body = other; Started.Frames(4);
+        Assert.Equal(before + 1, Fallbacks());
+        Started.Done(body.gameObject, other.gameObject);
+    }
+
+    [Fact]
     public void RoutingOwnsOnlyBodiesWhoseCurrentSkinIsTheBreadSkin()
     {
         var wearer = Wear(); var plain = Wear(false, 4); var huntress = Game.Spawn("HuntressBody", 1, new Vector3(8, 0, 0));

@@ -21,8 +21,8 @@ namespace EclipsePlaytestSeekerE7
 				var ball=projectile.GetComponent<SeekerCycloneController>();var root=ball?ball.projectileVfxRootObject:null;
 				if(!root)continue;
 				needed.Add(root);if(!anchor)anchor=root.transform;
-				// One lease per root, covering inactive renderers too.
-				if(!hidden.ContainsKey(root)){var lease=root.AddComponent<BreadEffectLease>();lease.Initialize(root.GetComponentsInChildren<Renderer>(true));hidden.Add(root,lease);}
+				// One lease per root, covering inactive renderers too; a lease that ended itself is replaced.
+				if(!hidden.TryGetValue(root,out var held)||held.Disposed){var lease=root.AddComponent<BreadEffectLease>();lease.Initialize(root.GetComponentsInChildren<Renderer>(true));hidden[root]=lease;}
 			}
 			// Iterates a copy because entries are removed, and drops roots that are destroyed or
 			// no longer needed.

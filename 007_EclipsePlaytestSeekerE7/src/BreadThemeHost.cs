@@ -20,7 +20,7 @@ namespace EclipsePlaytestSeekerE7 {
       if(faulted)return;
       // A failure logs once and stops updates until the body or mesh changes.
       try{ if(driver==null)driver=new BreadNativeEffects(target,body); driver.Update(); }
-      catch(Exception exception){ Debug.LogError("BREAD_NATIVE_EFFECTS_FALLBACK "+exception); Release(); faulted=true; }
+      catch(Exception exception){ Debug.LogError("BREAD_NATIVE_EFFECTS_FALLBACK "+exception); Release(); actor=body; faulted=true; }
     }
     private void Release(){ if(driver!=null){driver.Dispose();driver=null;} actor=null; }
     private void OnDisable(){Release();}

@@ -89,12 +89,12 @@ namespace Eclipse.LoaderSkins
             SkinDef baseSkin=controller.skins[0];
             SkinDefParams baseParams=baseSkin.skinDefParams;
             // The base params may not be loaded yet; if so they are fetched through their address.
-            if(!baseParams)yield return Load<SkinDefParams>(baseSkin.skinDefParamsAddress.RuntimeKey,v=>baseParams=v);
+            if(!baseParams)for(var l=Load<SkinDefParams>(baseSkin.skinDefParamsAddress.RuntimeKey,v=>baseParams=v);l.MoveNext();)yield return l.Current;
             // Single throws unless exactly one renderer has this name.
             SkinnedMeshRenderer target=EclipseSkinRuntimeFix.NativeRenderers.GetSkinRenderers<SkinnedMeshRenderer>(model,true,baseParams).Single(r=>r.name=="PilotFemaleMesh");
             CharacterModel.RendererInfo old=baseParams.rendererInfos.First(r=>r.renderer==target);
             Material nativeMaterial=old.defaultMaterial;
-            if(!nativeMaterial)yield return Load<Material>(old.defaultMaterialAddress.RuntimeKey,v=>nativeMaterial=v);
+            if(!nativeMaterial)for(var l=Load<Material>(old.defaultMaterialAddress.RuntimeKey,v=>nativeMaterial=v);l.MoveNext();)yield return l.Current;
             if(!nativeMaterial||!nativeMaterial.shader)throw new InvalidOperationException("Loader native material unavailable");
             // New skins go into a copy. The controller's array is replaced only at the end, after
             // every tier and bone check has passed.
@@ -182,7 +182,7 @@ namespace Eclipse.LoaderSkins
             foreach(var name in names)
             {
                 GameObject p=null;
-                yield return Load<GameObject>("RoR2/Base/Loader/"+name+".prefab",v=>p=v);
+                for(var l=Load<GameObject>("RoR2/Base/Loader/"+name+".prefab",v=>p=v);l.MoveNext();)yield return l.Current;
                 var pc=p.GetComponent<ProjectileController>();
                 if(!pc)throw new InvalidOperationException("Loader projectile controller missing");
                 // Keyed by catalog index, which relies on ProjectileCatalog being initialized
